@@ -221,7 +221,7 @@ public sealed class NodeQueryService : IHostedService
             var hashes = _fileRepository.GetHashesInFolder(req.FolderPath);
             _tagRepository.ApplyToMany(hashes, req.AddTags, req.Title, req.Description, req.Rating, DateTime.UtcNow);
             var sidecars = _sidecarService.WriteForMany(hashes);
-            response = new SetFolderMetadataResponseMessage(_identity.Current.Id, hashes.Count, sidecars.Written, true);
+            response = new SetFolderMetadataResponseMessage(_identity.Current.Id, hashes.Count, sidecars.Written, true, null);
             _logger.LogInformation("Folder '{Folder}': {Photos} photo(s) tagged, {Sidecars} sidecar(s) written.", req.FolderPath, hashes.Count, sidecars.Written);
         }
         catch (Exception ex)
@@ -262,7 +262,7 @@ public sealed class NodeQueryService : IHostedService
         try
         {
             var result = _sidecarService.WriteAll();
-            response = new WriteSidecarsResponseMessage(_identity.Current.Id, result.Written, result.Skipped, result.Failed);
+            response = new WriteSidecarsResponseMessage(_identity.Current.Id, result.Written, result.Skipped, result.Failed, null);
         }
         catch (Exception ex)
         {

@@ -90,9 +90,9 @@ public sealed class FileSystemEnumerator : IFileSystemEnumerator
                         FullPath: file,
                         RelativePath: relativePath,
                         Size: info.Length,
-                        TimestampUtc: TruncateToSeconds(info.LastWriteTimeUtc),
-                        Kind: kind,
-                        HasXmpSidecar: HasXmpSidecar(file, fileNames));
+                        ModifiedUtc: TruncateToSeconds(info.LastWriteTimeUtc),
+                        FileType: kind,
+                        HasXmp: HasXmpSidecar(file, fileNames));
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {

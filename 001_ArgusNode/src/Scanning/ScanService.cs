@@ -315,16 +315,16 @@ public sealed class ScanService : IScanService
         }
         catch (OperationCanceledException)
         {
-            // Cancellation is recorded as Aborted but is not logged as an error, and it is still
+            // Cancellation is recorded as Failed but is not logged as an error, and it is still
             // rethrown to the caller.
-            run.Status = ScanStatus.Aborted;
+            run.Status = ScanStatus.Failed;
             run.Error = "Cancelled";
             run.CompletedUtc = DateTime.UtcNow;
             throw;
         }
         catch (Exception ex)
         {
-            run.Status = ScanStatus.Aborted;
+            run.Status = ScanStatus.Failed;
             run.Error = ex.Message;
             run.CompletedUtc = DateTime.UtcNow;
             _logger.LogError(ex, "Scan failed");

@@ -108,7 +108,7 @@ public sealed class FileRepository : IFileRepository
     }
 
     public IReadOnlyList<FileListItem> GetPage(int skip, int take, bool includeRaw = true,
-        bool groupByFolder = false, GallerySort sort = GallerySort.DateTaken,
+        bool groupByFolder = false, GallerySort sort = GallerySort.DateDescending,
         bool onlyPicks = false, IReadOnlyList<string>? tags = null)
     {
         // A zero or negative take returns empty without touching the database, which also keeps a
@@ -125,8 +125,8 @@ public sealed class FileRepository : IFileRepository
             ? "f.relative_path"
             : sort switch
             {
-                GallerySort.DateTakenOldest => "f.exif_date_taken IS NULL, f.exif_date_taken ASC, f.relative_path",
-                GallerySort.Filename => "f.relative_path",
+                GallerySort.DateAscending => "f.exif_date_taken IS NULL, f.exif_date_taken ASC, f.relative_path",
+                GallerySort.NameAscending => "f.relative_path",
                 _ => "f.exif_date_taken IS NULL, f.exif_date_taken DESC, f.relative_path",
             };
 
@@ -166,11 +166,11 @@ public sealed class FileRepository : IFileRepository
                 RelativePath: (string)r.relative_path,
                 Sha256: hash,
                 FileType: r.file_type as string,
-                DateTakenUtc: dateTaken,
+                DateTaken: dateTaken,
                 Camera: r.exif_camera as string,
                 Latitude: r.gps_latitude is double lat ? lat : null,
                 Longitude: r.gps_longitude is double lon ? lon : null,
-                IsPick: r.is_pick is long pick && pick != 0L,
+                IsPicked: r.is_pick is long pick && pick != 0L,
                 Width: r.width is long w ? (int)w : null,
                 Height: r.height is long h ? (int)h : null,
                 Size: (long)r.size,
@@ -351,7 +351,7 @@ public sealed class FileRepository : IFileRepository
         {
             affected += connection.Execute(
                 "UPDATE files SET state = @State, last_scanned_utc = @scannedUtc WHERE relative_path = @path AND state <> @State;",
-                new { State = (int)FileState.Deleted, scannedUtc, path },
+                new { State = (int)FileState.Removed, scannedUtc, path },
                 transaction);
         }
 

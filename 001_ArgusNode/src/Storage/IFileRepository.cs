@@ -20,7 +20,7 @@ public interface IFileRepository
     /// <paramref name="tags"/> ⇒ only files carrying all of them.
     /// </summary>
     IReadOnlyList<FileListItem> GetPage(int skip, int take, bool includeRaw = true, bool groupByFolder = false,
-        GallerySort sort = GallerySort.Default, bool onlyPicks = false,
+        GallerySort sort = GallerySort.DateDescending, bool onlyPicks = false,
         IReadOnlyList<string>? tags = null);
 
     /// <summary>All present files carrying <paramref name="sha256"/> (≥2 ⇒ exact duplicates).</summary>

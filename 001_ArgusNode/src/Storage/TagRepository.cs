@@ -1,5 +1,5 @@
 using System.Data;
-using Argus.Node.Inventory;
+using Argus.Core.Models;
 using Dapper;
 using Microsoft.Data.Sqlite;
 
@@ -138,7 +138,7 @@ public sealed class TagRepository : ITagRepository
         return map;
     }
 
-    public IReadOnlyList<(string Tag, int UseCount)> GetAllTags()
+    public IReadOnlyList<(string Tag, int Count)> GetAllTags()
     {
         using SqliteConnection connection = _connectionFactory.Open();
         IEnumerable<dynamic> rows = connection.Query(
@@ -149,7 +149,7 @@ public sealed class TagRepository : ITagRepository
             ORDER BY n DESC, tag;
             """);
 
-        List<(string Tag, int UseCount)> tags = new();
+        List<(string Tag, int Count)> tags = new();
         foreach (dynamic row in rows)
         {
             // SQLite returns COUNT(*) as a 64-bit integer, so it is unboxed as long before
@@ -239,7 +239,7 @@ public sealed class TagRepository : ITagRepository
              LEFT JOIN annotations an ON an.sha256 = a.sha256
              {(sha256 is null ? "" : "WHERE a.sha256 = @sha256")};
              """,
-            new { State = (int)FileState.Active, sha256 });
+            new { State = (int)FileState.Present, sha256 });
 
         List<(string Sha, string Path, string? Title, string? Description, int? Rating)> basics = new();
         foreach (dynamic row in rows)

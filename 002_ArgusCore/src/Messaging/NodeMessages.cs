@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Argus.Core.Scanning;
 
 namespace Argus.Core.Messaging;
 
