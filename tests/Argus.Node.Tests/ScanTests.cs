@@ -57,11 +57,9 @@ public sealed class ScanTests : IDisposable
         var run = db.QuerySingle<(int Status, int Seen, int Added, int Modified, int Removed, int Unchanged)>(
             "SELECT status, files_seen, files_added, files_modified, files_removed, files_unchanged FROM scan_runs ORDER BY id DESC LIMIT 1;");
         Assert.Equal((1, 3, 1, 1, 1, 1), run);
-        var files = services.GetRequiredService<IFileRepository>();
-        Assert.Equal(["a.jpg", "b.jpg", "d.jpg"],
-            files.GetPage(0, 10, sort: GallerySort.NameAscending).Select(i => i.RelativePath));
-        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(modified))),
-            files.GetPage(0, 10, sort: GallerySort.NameAscending)[1].Sha256);
+        var items = services.GetRequiredService<IFileRepository>().GetPage(0, 10, sort: GallerySort.NameAscending);
+        Assert.Equal(["a.jpg", "b.jpg", "d.jpg"], items.Select(i => i.RelativePath));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(modified))), items[1].Sha256);
     }
 
     [Fact]
