@@ -89,11 +89,11 @@ public sealed class ScanService : IScanService
 
         var run = _runs.Start(scanTimestamp);
 
-        await _eventPublisher.PublishStatusAsync(NodeState.Scanning, cancellationToken: cancellationToken)
-            .ConfigureAwait(false);
-
         try
         {
+            await _eventPublisher.PublishStatusAsync(NodeState.Scanning, cancellationToken: cancellationToken)
+                .ConfigureAwait(false);
+
             // ── Phase 1: walk the tree & reconcile against the index ──────────
             var snapshot = _files.GetIndexSnapshot();
             _logger.LogInformation("Walking directory tree under {Root}...", _options.RootPath);
@@ -305,8 +305,8 @@ public sealed class ScanService : IScanService
                 run.Id, run.FilesSeen, run.FilesAdded, run.FilesModified, run.FilesRemoved,
                 run.FilesUnchanged, run.BytesHashed, stopwatch.Elapsed);
 
-            // Completion is sent only on success; the catch blocks below send nothing, so HQ is
-            // not told of failed runs here.
+            // Completion is sent only on success; the catch blocks below send only the Idle status,
+            // so HQ stops showing the node as scanning but is not told of failed runs here.
             await _eventPublisher.PublishScanCompletedAsync(result, cancellationToken).ConfigureAwait(false);
             await _eventPublisher.PublishStatusAsync(NodeState.Idle, run.FilesSeen, run.CompletedUtc, cancellationToken)
                 .ConfigureAwait(false);
@@ -320,6 +320,7 @@ public sealed class ScanService : IScanService
             run.Status = ScanStatus.Failed;
             run.Error = "Cancelled";
             run.CompletedUtc = DateTime.UtcNow;
+            await _eventPublisher.PublishStatusAsync(NodeState.Idle, cancellationToken: CancellationToken.None).ConfigureAwait(false);
             throw;
         }
         catch (Exception ex)
@@ -328,6 +329,7 @@ public sealed class ScanService : IScanService
             run.Error = ex.Message;
             run.CompletedUtc = DateTime.UtcNow;
             _logger.LogError(ex, "Scan failed");
+            await _eventPublisher.PublishStatusAsync(NodeState.Idle, cancellationToken: CancellationToken.None).ConfigureAwait(false);
             throw;
         }
         finally

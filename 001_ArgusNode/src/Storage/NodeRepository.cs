@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 
 using Argus.Core.Models;
 
@@ -52,7 +54,7 @@ public sealed class NodeRepository : INodeRepository
 
         NodeInfo node = new()
         {
-            Id = Guid.NewGuid(),
+            Id = NameBasedId(name),
             Name = name,
             RootPath = rootPath,
             TenantId = tenantId,
@@ -67,5 +69,17 @@ public sealed class NodeRepository : INodeRepository
             """,
             new { Id = node.Id.ToString(), node.Name, node.RootPath, node.TenantId, node.PublicKey, node.CreatedUtc });
         return node;
+    }
+
+    /// <summary>The namespace that node names are hashed under, so one name always gives one id.</summary>
+    private static readonly Guid NodeIdNamespace = new("53fbc754-cc38-4e5d-a73b-f8cd347475c6");
+
+    /// <summary>A v5 UUID: SHA-1 of the namespace and the UTF-8 name, with the version and variant bits set.</summary>
+    private static Guid NameBasedId(string name)
+    {
+        byte[] hash = SHA1.HashData([.. NodeIdNamespace.ToByteArray(bigEndian: true), .. Encoding.UTF8.GetBytes(name)]);
+        hash[6] = (byte)((hash[6] & 0x0F) | 0x50);
+        hash[8] = (byte)((hash[8] & 0x3F) | 0x80);
+        return new Guid(hash.AsSpan(0, 16), bigEndian: true);
     }
 }
