@@ -86,7 +86,7 @@ public sealed class MqttNodeEventPublisher : INodeEventPublisher
             _pairingTokens.Current);
         // Status and completion messages wait for the connection because they are infrequent and
         // the hub relies on them.
-        return PublishAsync("argus/nodes/status", message, waitForConnection: true, cancellationToken);
+        return PublishAsync(ArgusExchanges.NodeStatus, message, waitForConnection: true, cancellationToken);
     }
 
     public Task PublishScanProgressAsync(long scanRunId, int filesProcessed, int filesTotal,
@@ -98,7 +98,7 @@ public sealed class MqttNodeEventPublisher : INodeEventPublisher
             filesProcessed, filesTotal, bytesHashed, DateTime.UtcNow);
         // Progress and thumbnails are frequent and lose little if dropped, so they never wait. One
         // is skipped at once while the broker is down.
-        return PublishAsync("argus/nodes/scan/progress", message, waitForConnection: false, cancellationToken);
+        return PublishAsync(ArgusExchanges.ScanProgress, message, waitForConnection: false, cancellationToken);
     }
 
     public Task PublishScanCompletedAsync(ScanResult result, CancellationToken cancellationToken = default)
@@ -109,7 +109,7 @@ public sealed class MqttNodeEventPublisher : INodeEventPublisher
             result.FilesSeen, result.FilesAdded, result.FilesModified,
             result.FilesRemoved, result.FilesUnchanged, result.BytesHashed,
             result.Duration.TotalSeconds, DateTime.UtcNow);
-        return PublishAsync("argus/nodes/scan/completed", message, waitForConnection: true, cancellationToken);
+        return PublishAsync(ArgusExchanges.ScanCompleted, message, waitForConnection: true, cancellationToken);
     }
 
     public Task PublishThumbnailAsync(string relativePath, string sha256, string contentType,
@@ -119,7 +119,7 @@ public sealed class MqttNodeEventPublisher : INodeEventPublisher
         var message = new ThumbnailMessage(
             node.Id, node.Name, node.TenantId, relativePath, sha256, contentType,
             Convert.ToBase64String(bytes), width, height, DateTime.UtcNow);
-        return PublishAsync("argus/nodes/thumbnail", message, waitForConnection: false, cancellationToken);
+        return PublishAsync(ArgusExchanges.Thumbnail, message, waitForConnection: false, cancellationToken);
     }
 
     private async Task PublishAsync<T>(string exchange, T payload, bool waitForConnection,

@@ -67,7 +67,7 @@ public sealed class NodeQueryService : IHostedService
     {
         try
         {
-            if (e.ExchangeName == "argus/query/files"
+            if (e.ExchangeName == ArgusExchanges.FileListQuery
                 && TryConvert<FileListRequestMessage>(e.Value, out var req)
                 && req.NodeId == _identity.Current.Id)
             {
@@ -75,7 +75,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/query/thumbnails"
+            if (e.ExchangeName == ArgusExchanges.ThumbnailQuery
                 && TryConvert<ThumbnailRequestMessage>(e.Value, out var thumbReq)
                 && thumbReq.NodeId == _identity.Current.Id)
             {
@@ -83,7 +83,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/command/pick"
+            if (e.ExchangeName == ArgusExchanges.PickCommand
                 && TryConvert<SetPickRequestMessage>(e.Value, out var pickReq)
                 && pickReq.NodeId == _identity.Current.Id)
             {
@@ -91,7 +91,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/command/export"
+            if (e.ExchangeName == ArgusExchanges.ExportCommand
                 && TryConvert<ExportPicksRequestMessage>(e.Value, out var exportReq)
                 && exportReq.NodeId == _identity.Current.Id)
             {
@@ -99,7 +99,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/command/tags"
+            if (e.ExchangeName == ArgusExchanges.TagCommand
                 && TryConvert<SetTagsRequestMessage>(e.Value, out var tagsReq)
                 && tagsReq.NodeId == _identity.Current.Id)
             {
@@ -107,7 +107,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/command/annotation"
+            if (e.ExchangeName == ArgusExchanges.AnnotationCommand
                 && TryConvert<SetAnnotationRequestMessage>(e.Value, out var annotationReq)
                 && annotationReq.NodeId == _identity.Current.Id)
             {
@@ -115,7 +115,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/command/sidecars"
+            if (e.ExchangeName == ArgusExchanges.SidecarCommand
                 && TryConvert<WriteSidecarsRequestMessage>(e.Value, out var sidecarsReq)
                 && sidecarsReq.NodeId == _identity.Current.Id)
             {
@@ -123,7 +123,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/command/folder-tags"
+            if (e.ExchangeName == ArgusExchanges.FolderTagCommand
                 && TryConvert<SetFolderMetadataRequestMessage>(e.Value, out var folderMetaReq)
                 && folderMetaReq.NodeId == _identity.Current.Id)
             {
@@ -131,7 +131,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/query/folder-count"
+            if (e.ExchangeName == ArgusExchanges.FolderCountQuery
                 && TryConvert<FolderPhotoCountRequestMessage>(e.Value, out var folderCountReq)
                 && folderCountReq.NodeId == _identity.Current.Id)
             {
@@ -139,7 +139,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/query/tags"
+            if (e.ExchangeName == ArgusExchanges.TagListQuery
                 && TryConvert<TagListRequestMessage>(e.Value, out var tagListReq)
                 && tagListReq.NodeId == _identity.Current.Id)
             {
@@ -147,7 +147,7 @@ public sealed class NodeQueryService : IHostedService
                 return;
             }
 
-            if (e.ExchangeName == "argus/query/preview"
+            if (e.ExchangeName == ArgusExchanges.PreviewQuery
                 && TryConvert<PreviewRequestMessage>(e.Value, out var previewReq)
                 && previewReq.NodeId == _identity.Current.Id)
             {
