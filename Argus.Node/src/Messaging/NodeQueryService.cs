@@ -318,7 +318,7 @@ public sealed class NodeQueryService : IHostedService
             }
 
             _logger.LogDebug("Preview rendered for {Path} ({W}x{H}).", originalPath, preview.Width, preview.Height);
-            return new PreviewResponseMessage(_identity.Current.Id, sha256, preview.ContentType, Convert.ToBase64String(preview.Bytes), (int)preview.Width, (int)preview.Height);
+            return new PreviewResponseMessage(_identity.Current.Id, sha256, preview.ContentType, Convert.ToBase64String(preview.Bytes), preview.Width, preview.Height);
         }
         catch (Exception ex)
         {

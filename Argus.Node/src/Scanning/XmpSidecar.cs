@@ -13,12 +13,12 @@ public static class XmpSidecar
 {
     public const char HierarchySeparator = '|';
 
-    private static readonly XNamespace X = (XNamespace)"adobe:ns:meta/";
-    private static readonly XNamespace Rdf = (XNamespace)"http://www.w3.org/1999/02/22-rdf-syntax-ns#";
-    private static readonly XNamespace Dc = (XNamespace)"http://purl.org/dc/elements/1.1/";
-    private static readonly XNamespace Xmp = (XNamespace)"http://ns.adobe.com/xap/1.0/";
-    private static readonly XNamespace Lr = (XNamespace)"http://ns.adobe.com/lightroom/1.0/";
-    private static readonly XNamespace Argus = (XNamespace)"https://argus.example/ns/1.0/";
+    private static readonly XNamespace X = "adobe:ns:meta/";
+    private static readonly XNamespace Rdf = "http://www.w3.org/1999/02/22-rdf-syntax-ns#";
+    private static readonly XNamespace Dc = "http://purl.org/dc/elements/1.1/";
+    private static readonly XNamespace Xmp = "http://ns.adobe.com/xap/1.0/";
+    private static readonly XNamespace Lr = "http://ns.adobe.com/lightroom/1.0/";
+    private static readonly XNamespace Argus = "https://argus.example/ns/1.0/";
 
     public static XDocument Build(
         IReadOnlyList<string> tags, string? title, string? description, int? rating,

@@ -237,7 +237,7 @@ public sealed class FileRepository : IFileRepository
                 Id: (long)r.id,
                 Size: (long)r.size,
                 ModifiedUtc: DateTime.Parse((string)r.modified_utc, null, DateTimeStyles.RoundtripKind),
-                State: (FileState)(int)(long)r.state);
+                State: (FileState)(long)r.state);
         }
 
         return snapshot;
