@@ -1,5 +1,6 @@
 using MetadataExtractor;
 using MetadataExtractor.Formats.Exif;
+using MetadataExtractor.Formats.Jpeg;
 using Directory = MetadataExtractor.Directory;
 
 namespace Argus.Node.Scanning;
@@ -36,8 +37,8 @@ public sealed class ExifReader : IExifReader
             DateTaken: ReadDateTaken(subIfd),
             Camera: ReadCamera(ifd0),
             Lens: ReadLens(subIfd),
-            Width: ReadDimension(directories, ExifDirectoryBase.TagExifImageWidth, 3),
-            Height: ReadDimension(directories, ExifDirectoryBase.TagExifImageHeight, 1),
+            Width: ReadDimension(directories, ExifDirectoryBase.TagExifImageWidth, JpegDirectory.TagImageWidth),
+            Height: ReadDimension(directories, ExifDirectoryBase.TagExifImageHeight, JpegDirectory.TagImageHeight),
             Latitude: lat,
             Longitude: lon);
     }
@@ -127,7 +128,7 @@ public sealed class ExifReader : IExifReader
                 return fromExif;
             }
 
-            if (directory is MetadataExtractor.Formats.Jpeg.JpegDirectory jpeg && jpeg.TryGetInt32(jpegTag, out var fromJpeg) && fromJpeg > 0)
+            if (directory is JpegDirectory jpeg && jpeg.TryGetInt32(jpegTag, out var fromJpeg) && fromJpeg > 0)
             {
                 return fromJpeg;
             }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 
+using Argus.Core.Models;
+
 using Dapper;
 
 using Microsoft.Data.Sqlite;
@@ -61,7 +63,7 @@ public sealed class PickRepository : IPickRepository
             FROM picks p
             JOIN files f ON f.sha256 = p.sha256 AND f.state = @State
             GROUP BY p.sha256;
-            """, new { State = 0 });
+            """, new { State = (int)FileState.Present });
         foreach (dynamic row in queryable)
         {
             pickedFiles.Add(new((string)row.sha256, (string)row.relative_path));
