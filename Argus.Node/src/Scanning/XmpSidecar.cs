@@ -24,8 +24,7 @@ public static class XmpSidecar
         IReadOnlyList<string> tags, string? title, string? description, int? rating,
         string sha256, DateTime nowUtc)
     {
-        // Trailing underscore keeps this local distinct from the description parameter.
-        var description_ = new XElement(Rdf + "Description",
+        var descriptionElement = new XElement(Rdf + "Description",
             new XAttribute(Rdf + "about", ""),
             new XAttribute(XNamespace.Xmlns + "dc", Dc.NamespaceName),
             new XAttribute(XNamespace.Xmlns + "xmp", Xmp.NamespaceName),
@@ -36,7 +35,7 @@ public static class XmpSidecar
 
         // Order: xmp:Rating, dc:subject, lr:hierarchicalSubject, dc:title, dc:description.
         if (rating is { } ratingValue)
-            description_.Add(new XAttribute(Xmp + "Rating", ratingValue));
+            descriptionElement.Add(new XAttribute(Xmp + "Rating", ratingValue));
         if (tags.Count > 0)
         {
             // Flat form: the bare leaf name of each tag — what consumers that take
@@ -46,23 +45,23 @@ public static class XmpSidecar
                 .Where(t => t.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            description_.Add(new XElement(Dc + "subject", Bag(flat)));
+            descriptionElement.Add(new XElement(Dc + "subject", Bag(flat)));
 
             // Full paths with ancestors — written only when something actually has ancestors.
             if (tags.Any(t => t.Contains(HierarchySeparator)))
-                description_.Add(new XElement(Lr + "hierarchicalSubject", Bag(tags)));
+                descriptionElement.Add(new XElement(Lr + "hierarchicalSubject", Bag(tags)));
         }
         if (!string.IsNullOrWhiteSpace(title))
-            description_.Add(new XElement(Dc + "title", Alt(title)));
+            descriptionElement.Add(new XElement(Dc + "title", Alt(title)));
         if (!string.IsNullOrWhiteSpace(description))
-            description_.Add(new XElement(Dc + "description", Alt(description)));
+            descriptionElement.Add(new XElement(Dc + "description", Alt(description)));
 
         return new XDocument(
             new XDeclaration("1.0", "UTF-8", null),
             new XElement(X + "xmpmeta",
                 new XAttribute(XNamespace.Xmlns + "x", X.NamespaceName),
                 new XAttribute(X + "xmptk", "Argus"),
-                new XElement(Rdf + "RDF", new XAttribute(XNamespace.Xmlns + "rdf", Rdf.NamespaceName), description_)));
+                new XElement(Rdf + "RDF", new XAttribute(XNamespace.Xmlns + "rdf", Rdf.NamespaceName), descriptionElement)));
     }
 
     /// <summary>Parses the metadata Argus understands; absent members are <c>null</c>/empty. <c>lr:hierarchicalSubject</c> is preferred over <c>dc:subject</c> when present.</summary>

@@ -13,12 +13,12 @@ namespace Argus.Node.Storage;
 public sealed class FileRepository : IFileRepository
 {
     private readonly IInventoryConnectionFactory connectionFactory;
-    private readonly ITagRepository tags;
+    private readonly ITagRepository tagRepository;
 
     public FileRepository(IInventoryConnectionFactory connectionFactory, ITagRepository tagRepository)
     {
         this.connectionFactory = connectionFactory;
-        this.tags = tagRepository;
+        this.tagRepository = tagRepository;
     }
 
     /// <summary>The supported RAW extensions, for the NOT IN @rawTypes clause.</summary>
@@ -150,8 +150,8 @@ public sealed class FileRepository : IFileRepository
             .Distinct(StringComparer.Ordinal).Cast<string>().ToList();
         // Hashes are de-duplicated first, since several paths can share one content hash. Rows
         // without a hash get no tags or annotation.
-        var tagsByHash = this.tags.GetTagsForMany(hashes);
-        var annotationsByHash = this.tags.GetAnnotationsForMany(hashes);
+        var tagsByHash = tagRepository.GetTagsForMany(hashes);
+        var annotationsByHash = tagRepository.GetAnnotationsForMany(hashes);
 
         var items = new List<FileListItem>();
         foreach (var r in rows)

@@ -55,16 +55,16 @@ public sealed class PickRepository : IPickRepository
 
         // A pick is per physical file (sha256), but `files` may have several
         // rows for that sha256. MIN() picks a stable path across runs.
-        System.Collections.Generic.List<PickedFile> pickedFiles = new();
+        List<PickedFile> pickedFiles = new();
         // The inner join drops picks with no file in state 0, so such picks are absent from the
         // result.
-        System.Collections.Generic.IEnumerable<dynamic> queryable = connection.Query("""
+        IEnumerable<dynamic> rows = connection.Query("""
             SELECT p.sha256 AS sha256, MIN(f.relative_path) AS relative_path
             FROM picks p
             JOIN files f ON f.sha256 = p.sha256 AND f.state = @State
             GROUP BY p.sha256;
             """, new { State = (int)FileState.Present });
-        foreach (dynamic row in queryable)
+        foreach (dynamic row in rows)
         {
             pickedFiles.Add(new((string)row.sha256, (string)row.relative_path));
         }
