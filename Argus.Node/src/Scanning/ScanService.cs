@@ -200,8 +200,7 @@ public sealed class ScanService : IScanService
                     {
                         // Generate may return null for a file it cannot render; such files get no
                         // preview row here and stay eligible for the backfill pass.
-                        var t = _thumbnails.Generate(candidate.FullPath);
-                        if (t is { } thumb)
+                        if (_thumbnails.Generate(candidate.FullPath) is { } thumb)
                         {
                             thumbnails.Add(new ThumbnailRecord
                             {
@@ -441,8 +440,7 @@ public sealed class ScanService : IScanService
                     _options.RootPath,
                     candidate.RelativePath.Replace('/', Path.DirectorySeparatorChar));
 
-                var data = _thumbnails.Generate(fullPath);
-                if (data is { } thumb)
+                if (_thumbnails.Generate(fullPath) is { } thumb)
                 {
                     thumbnails.Add(new ThumbnailRecord
                     {
